@@ -159,7 +159,7 @@ namespace JDE_FW_csv_2_excel
             // long day count is cast to int because the sink's limit is an int.
             Log.Logger = new LoggerConfiguration()
                .MinimumLevel.Is(seriLogLevel)
-               .WriteTo.RollingFile(path: $"{sLogFolder}TE1R_JDE_FW_{{Date}}.log",
+               .WriteTo.RollingFile(pathFormat: $"{sLogFolder}TE1R_JDE_FW_{{Date}}.log",
                                            outputTemplate: "[{Timestamp:yyyy-MM-dd HH:mm:ss.fff} {Level:u3}] {Message:lj} {NewLine}{Exception}",
                                            retainedFileCountLimit: (int)oJDE_FWRDS_Settings_FW.nRetainedDays,
                                            fileSizeLimitBytes: FileSizeLimitBytes)
