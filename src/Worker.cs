@@ -2,10 +2,10 @@
  * Runs inside the host as a background service: for each new *.jdecfg file in the configured watch
  * folder, it launches TE1R.exe with the file's path and the archive folder. The constructor finds
  * the folder holding TE1R.exe and rereads the watch and archive folders through
- * Program.Get_Template_Settings. StartAsync then creates the FileSystemWatcher. Each Created event
- * is passed to a thread-pool task that builds the command line. ExecuteCommand starts the process
- * and forwards its standard output lines to the log at Debug level. ExecuteAsync does no work; the
- * watcher's events carry all the activity.
+ * Program.Get_Template_Settings. StartAsync then creates the FileSystemWatcher. Each Created or
+ * Renamed event is passed to a thread-pool task that builds the command line. ExecuteCommand
+ * starts the process and forwards its standard output lines to the log at Debug level.
+ * ExecuteAsync does no work; the watcher's events carry all the activity.
  */
 using System;
 using System.IO;
@@ -126,10 +126,11 @@ namespace JDE_FW_csv_2_excel
             _folderWatcher = new FileSystemWatcher(_inputFolder, "*.jdecfg");
             
 
-            // The FileName flag is what lets the Created event fire for new files.
+            // The FileName flag is what lets the Created and Renamed events fire for new files.
             _folderWatcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.LastWrite | NotifyFilters.CreationTime;
 
             _folderWatcher.Created += Input_OnChanged;
+            _folderWatcher.Renamed += Input_OnChanged;
             // Events start arriving from here on, on thread-pool threads, so handlers may run
             // concurrently for files created close together.
             _folderWatcher.EnableRaisingEvents = true;

@@ -62,6 +62,16 @@ namespace JDE_FW_csv_2_excel.Tests
         }
 
         [Fact]
+        public void File_renamed_to_jdecfg_is_handed_to_TE1R()
+        {
+            Directory.CreateDirectory(_watch);
+            StartHost();
+            File.WriteAllText(Path.Combine(_watch, "b.part"), "");
+            File.Move(Path.Combine(_watch, "b.part"), Path.Combine(_watch, "b.jdecfg"));
+            WaitForHandOn("b.jdecfg");
+        }
+
+        [Fact]
         public void Missing_watch_folder_is_logged_and_nothing_is_handed_on()
         {
             StartHost();
