@@ -143,6 +143,9 @@ namespace JDE_FW_csv_2_excel
             var FileSizeLimitBytes = oJDE_FWRDS_Settings_FW.nFileSizeLimitBytes;
             if (FileSizeLimitBytes == 0)            // Log limit is empty, then assume 100 meg
                 FileSizeLimitBytes = 104857600;
+            // A stored 0, or no FW row at all, would make the rolling sink throw; 7 is used instead.
+            if (oJDE_FWRDS_Settings_FW.nRetainedDays == 0)
+                oJDE_FWRDS_Settings_FW.nRetainedDays = 7;
 
 
 
@@ -151,7 +154,7 @@ namespace JDE_FW_csv_2_excel
             // The upper-casing makes the match case-insensitive, so "debug" or "Debug" also gives
             // Debug level.
             var seriLogValue = oJDE_FWRDS_Settings_FW.sSeriLogValue;
-            if (seriLogValue.ToUpper() == "DEBUG")
+            if (seriLogValue?.ToUpper() == "DEBUG")
                 seriLogLevel = Serilog.Events.LogEventLevel.Debug;
 
             // The doubled braces in the interpolated string leave a literal {Date} token, which

@@ -49,5 +49,13 @@ namespace JDE_FW_csv_2_excel.Tests
             Assert.Contains("Watch folder not setup in db", log);
             Assert.DoesNotContain("Hosting starting", log);
         }
+
+        [Fact]
+        public void Main_with_database_but_no_FW_row_logs_it_and_returns()
+        {
+            _settings.MakeDb("in", "out", "", "XX");
+            var log = RunMain();
+            Assert.Contains("Watch folder not setup in db", log);
+        }
     }
 }

@@ -18,16 +18,17 @@ namespace JDE_FW_csv_2_excel.Tests
 
         public Settings() => Program.sDBFolder = Folder;
 
-        public void MakeDb(string sWatchFolder, string sArchiveFolder, string sLogFolder)
+        public void MakeDb(string sWatchFolder, string sArchiveFolder, string sLogFolder, string sType = "FW")
         {
             using var db = new SqliteConnection($"Data Source={Path.Combine(Folder, "jde_2_xl.rdsdb")}");
             db.Open();
             using var command = db.CreateCommand();
             command.CommandText = File.ReadAllText("jde_2_xl.sql") +
-                "UPDATE JDE_FWRDS_Settings SET sWatchFolder = $watch, sArchiveFolder = $archive, sLogFolder = $log;";
+                "UPDATE JDE_FWRDS_Settings SET sWatchFolder = $watch, sArchiveFolder = $archive, sLogFolder = $log, sType = $type;";
             command.Parameters.AddWithValue("$watch", sWatchFolder);
             command.Parameters.AddWithValue("$archive", sArchiveFolder);
             command.Parameters.AddWithValue("$log", sLogFolder);
+            command.Parameters.AddWithValue("$type", sType);
             command.ExecuteNonQuery();
         }
 
