@@ -220,7 +220,8 @@ namespace JDE_FW_csv_2_excel
 
         /// <summary>
         /// Starts the command without the shell, which .NET requires for redirecting standard
-        /// output. Output lines then arrive asynchronously at Process_OutputDataReceived. Start
+        /// output. Output lines then arrive asynchronously at Process_OutputDataReceived; the
+        /// process is waited on until it exits and its output ends, then released. Start
         /// failures, such as a missing TE1R.exe, are caught and logged instead of being thrown.
         /// </summary>
         private int ExecuteCommand(string Command, string Arguments, int Timeout)
@@ -238,8 +239,10 @@ namespace JDE_FW_csv_2_excel
 
                 Process = Process.Start(ProcessInfo);
                 
-                Process.BeginOutputReadLine();
                 Process.OutputDataReceived += new DataReceivedEventHandler(Process_OutputDataReceived);
+                Process.BeginOutputReadLine();
+                Process.WaitForExit();
+                Process.Dispose();
             }
             catch (Exception e)
             {
